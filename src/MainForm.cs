@@ -2008,10 +2008,10 @@ namespace Aura3Utility
                         foreach (char c in clean)
                             if (char.IsDigit(c) || c == '.' || c == ':')
                                 dateTimeStr += c;
-                        // At least 19 kept characters are needed. The first 10 are read as the
-                        // date and the next 8 as the time, so 10 + 8 = 18 characters are actually
-                        // used. DateTime.TryParse uses the current culture.
-                        if (dateTimeStr.Length >= 19)
+                        // At least 18 kept characters are needed. The first 10 are read as the
+                        // date and the next 8 as the time. DateTime.TryParse uses the current
+                        // culture.
+                        if (dateTimeStr.Length >= 18)
                         {
                             string datePart = dateTimeStr.Substring(0, 10);
                             string timePart = dateTimeStr.Substring(10, 8);
