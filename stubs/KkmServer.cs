@@ -24,7 +24,6 @@ namespace KkmStub
         public bool CoverOpen { get; set; }
         public bool PaperOut { get; set; }
         public List<string> Received { get; } = new List<string>();
-        public List<string> Answered { get; } = new List<string>();
 
         public KkmServer(int port, string user, string password)
         {
@@ -71,7 +70,6 @@ namespace KkmStub
                 {
                     answer = Answer(XElement.Parse(body));
                     Received.Add(body);
-                    Answered.Add(answer);
                 }
                 byte[] data = Encoding.UTF8.GetBytes(answer);
                 context.Response.ContentType = "application/xml";

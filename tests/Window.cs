@@ -25,7 +25,7 @@ namespace Aura3Utility.Tests
         private static readonly MethodInfo onKeyPress = typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public readonly KkmServer Device;
-        public readonly MainForm Form;
+        private readonly MainForm form;
 
         static Window()
         {
@@ -42,8 +42,8 @@ namespace Aura3Utility.Tests
             probe.Stop();
             Device = new KkmServer(port, "Admin", "root");
             Device.Start();
-            Form = new MainForm();
-            Form.Show();
+            form = new MainForm();
+            form.Show();
             Application.DoEvents();
             Field<TextBox>("IP адрес:").Text = "127.0.0.1";
             Field<TextBox>("Порт:").Text = port.ToString();
@@ -55,7 +55,7 @@ namespace Aura3Utility.Tests
 
         public IEnumerable<T> All<T>(Control parent = null) where T : Control
         {
-            foreach (Control c in (parent ?? Form).Controls)
+            foreach (Control c in (parent ?? form).Controls)
             {
                 if (c is T) yield return (T)c;
                 foreach (T inner in All<T>(c)) yield return inner;
@@ -109,7 +109,7 @@ namespace Aura3Utility.Tests
 
         /// <summary>Runs the action and returns the text of each message box it showed, answering
         /// them in turn with the replies given, and with OK past them.</summary>
-        public string Answer(Action action, params DialogResult[] replies)
+        private string Answer(Action action, params DialogResult[] replies)
         {
             List<string> shown = new List<string>();
             HashSet<Form> answered = new HashSet<Form>();
@@ -134,7 +134,7 @@ namespace Aura3Utility.Tests
         {
             Button disconnect = Find<Button>("ОТКЛЮЧИТЬ");
             if (disconnect.Enabled) disconnect.PerformClick();
-            Form.Dispose();
+            form.Dispose();
             Device.Stop();
         }
     }
