@@ -257,7 +257,27 @@ namespace Aura3Utility
 
             dgvItems.RowsAdded += (s, ev) => UpdateTotalSum();
             dgvItems.RowsRemoved += (s, ev) => UpdateTotalSum();
-            dgvItems.CellValueChanged += (s, ev) => UpdateTotalSum();
+            // An edited quantity, price, discount or markup recomputes the row's Sum as an added
+            // item is computed.
+            dgvItems.CellValueChanged += (s, ev) => {
+                string column = ev.RowIndex >= 0 ? dgvItems.Columns[ev.ColumnIndex].Name : "";
+                if (column == "Qty" || column == "Price" || column == "Discount" || column == "Markup")
+                {
+                    DataGridViewRow row = dgvItems.Rows[ev.RowIndex];
+                    decimal qty, price, discount, markup;
+                    decimal.TryParse(Convert.ToString(row.Cells["Qty"].Value), out qty);
+                    decimal.TryParse(Convert.ToString(row.Cells["Price"].Value), out price);
+                    decimal.TryParse(Convert.ToString(row.Cells["Discount"].Value), out discount);
+                    decimal.TryParse(Convert.ToString(row.Cells["Markup"].Value), out markup);
+                    decimal finalSum = qty * price;
+                    if (discount > 0)
+                        finalSum = finalSum * (1 - discount / 100);
+                    else if (markup > 0)
+                        finalSum = finalSum * (1 + markup / 100);
+                    row.Cells["Sum"].Value = RoundAmount(finalSum);
+                }
+                UpdateTotalSum();
+            };
 
             // Контекстное меню
             ContextMenuStrip contextMenu = new ContextMenuStrip();
@@ -1428,7 +1448,8 @@ namespace Aura3Utility
                     decimal totalEntered = cashSum + cardSum + mobileSum;
                     // Exact decimal equality is required. The difference is added to cash, so
                     // entering 700 by card against a return of 1000 makes cash 300. If more was
-                    // entered than the return total, the difference is negative and lowers cash.
+                    // entered than the return total, the difference is negative and lowers cash;
+                    // when cash cannot cover it, nothing is sent.
                     if (totalEntered != returnSumValue)
                     {
                         string msg = "Сумма платежей не равна сумме возврата!\n\n" +
@@ -1439,6 +1460,11 @@ namespace Aura3Utility
                         if (result == DialogResult.Yes)
                         {
                             decimal diff = returnSumValue - totalEntered;
+                            if (cashSum + diff < 0)
+                            {
+                                MessageBox.Show("Сумма картой и мобильными превышает сумму возврата!", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                return;
+                            }
                             cashSum = cashSum + diff;
                             numReturnCash.Value = cashSum;
                         }
@@ -2022,8 +2048,9 @@ namespace Aura3Utility
                     }
                 }
 
-                // This is the last resort when no sum was found. It scans every digit substring of
-                // length 1 to 7 for a value between 0 and 100000.
+                // This is the last resort when no sum was found. From the first start position on,
+                // it takes the longest digit substring of up to 7 digits with a value between 0 and
+                // 100000, and stops there.
                 if (string.IsNullOrEmpty(txtReturnTotalSum.Text) || txtReturnTotalSum.Text == "0.00")
                 {
                     string allDigits = "";
@@ -2031,9 +2058,10 @@ namespace Aura3Utility
                         if (char.IsDigit(c))
                             allDigits += c;
 
-                    for (int i = 0; i < allDigits.Length; i++)
+                    bool found = false;
+                    for (int i = 0; i < allDigits.Length && !found; i++)
                     {
-                        for (int len = 1; len <= 7; len++)
+                        for (int len = 7; len >= 1; len--)
                         {
                             if (i + len <= allDigits.Length)
                             {
@@ -2044,9 +2072,7 @@ namespace Aura3Utility
                                     if (decimal.TryParse(numStr, out sum) && sum > 0 && sum < 100000)
                                     {
                                         txtReturnTotalSum.Text = sum.ToString("F2");
-                                        // The break leaves only the inner loop, so each later
-                                        // start position that yields a positive value overwrites
-                                        // the sum set before it.
+                                        found = true;
                                         break;
                                     }
                                 }

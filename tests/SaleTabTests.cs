@@ -24,6 +24,13 @@ namespace Aura3Utility.Tests
                 Assert.Equal("2700,00 тенге", w.Field<Label>("ИТОГО:").Text);
                 Assert.Equal(1, w.Field<NumericUpDown>("Кол-во:").Value);
                 Assert.Equal(0, w.Field<NumericUpDown>("Скидка %:").Value);
+
+                w.Grid.CurrentCell = w.Grid.Rows[0].Cells["Qty"];
+                w.Grid.BeginEdit(true);
+                w.Grid.EditingControl.Text = "2";
+                w.Grid.EndEdit();
+                Assert.Equal(1800m, (decimal)w.Grid.Rows[0].Cells["Sum"].Value);
+                Assert.Equal("1800,00 тенге", w.Field<Label>("ИТОГО:").Text);
             }
         }
 
@@ -291,6 +298,10 @@ namespace Aura3Utility.Tests
                 Assert.Equal(new[] { "PAYMENT_CASH 300", "PAYMENT_CARD 700" }, w.Sent("FiscalCheck").Element("Payments").Elements("Payment")
                     .Select(p => (string)p.Element("Paymenttype") + " " + (string)p.Element("Sum").Element("Bills")));
                 Assert.Equal(1, w.Grid.Rows.Count);
+
+                w.Field<NumericUpDown>("Картой:", 1).Value = 1500;
+                Assert.EndsWith("Сумма картой и мобильными превышает сумму возврата!", w.Click("ПРОБИТЬ ЧЕК", DialogResult.Yes, DialogResult.Yes));
+                Assert.Equal(1, w.Device.Received.Count(r => r.Contains("<FiscalCheck>")));
             }
         }
 
@@ -329,6 +340,11 @@ namespace Aura3Utility.Tests
                 Assert.Equal("", w.Field<TextBox>("РНМ ККМ (КГД):*").Text);
                 Assert.True(w.Find<CheckBox>("Автономный режим").Checked);
                 Assert.Equal(3, w.Field<ComboBox>("Тип чека:").SelectedIndex);
+
+                w.Field<TextBox>("Сумма чека основания:*").Text = "0.00";
+                w.Field<TextBox>("QR код с чека:").Text = "Итого: 15000 тенге";
+                w.Click("ЗАГРУЗИТЬ ДАННЫЕ С QR");
+                Assert.Equal("15000,00", w.Field<TextBox>("Сумма чека основания:*").Text);
             }
         }
 
