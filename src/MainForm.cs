@@ -1994,8 +1994,8 @@ namespace Aura3Utility
                 }
 
                 // Если формат не распознан, разбираем строку по частям через '/'
-                string[] parts2 = qrData.Split('/');
-                foreach (var part in parts2)
+                string[] segments = qrData.Split('/');
+                foreach (var part in segments)
                 {
                     string clean = part.Trim();
                     if (clean.StartsWith(":"))
