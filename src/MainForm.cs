@@ -1808,13 +1808,12 @@ namespace Aura3Utility
             try
             {
                 string reportName = "";
-                string xmlType = "";
                 switch (reportType)
                 {
-                    case "REPORT_X": reportName = "X-отчет"; xmlType = "REPORT_X"; break;
-                    case "REPORT_Z": reportName = "Z-отчет (закрытие смены)"; xmlType = "REPORT_Z"; break;
-                    case "REPORT_CASHIER": reportName = "Отчет по кассирам"; xmlType = "REPORT_CASHIER"; break;
-                    case "REPORT_SECTION": reportName = "Отчет по секциям"; xmlType = "REPORT_SECTION"; break;
+                    case "REPORT_X": reportName = "X-отчет"; break;
+                    case "REPORT_Z": reportName = "Z-отчет (закрытие смены)"; break;
+                    case "REPORT_CASHIER": reportName = "Отчет по кассирам"; break;
+                    case "REPORT_SECTION": reportName = "Отчет по секциям"; break;
                     default: return;
                 }
                 string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n";
@@ -1822,7 +1821,7 @@ namespace Aura3Utility
                 xml += "    <User>" + EscapeXml(txtUser.Text) + "</User>\n";
                 xml += "    <Password>" + EscapeXml(txtPassword.Text) + "</Password>\n";
                 xml += "    <Demomode>0</Demomode>\n";
-                xml += "    <Type>" + xmlType + "</Type>\n";
+                xml += "    <Type>" + reportType + "</Type>\n";
                 xml += "    <Perifery>\n";
                 xml += "        <Cut>true</Cut>\n";
                 xml += "    </Perifery>\n";
