@@ -174,10 +174,10 @@ namespace Aura3Utility
             btnAddScan.Click += (s, e) => AddItemFromScanner();
             chkPrintBarcode = new CheckBox() { Text = "Печатать штрихкод", Location = new Point(410, y), Size = new Size(130, 25), Checked = false };
 
-            // Enter (13) in the barcode field adds the item, so a scanner that ends its input with
+            // Enter in the barcode field adds the item, so a scanner that ends its input with
             // Enter adds directly.
             txtBarcodeScan.KeyPress += (s, e) => {
-                if (e.KeyChar == 13) { AddItemFromScanner(); e.Handled = true; }
+                if (e.KeyChar == (char)Keys.Enter) { AddItemFromScanner(); e.Handled = true; }
             };
 
             y += 40;
@@ -411,7 +411,7 @@ namespace Aura3Utility
 
             // Обработка Enter в поле QR кода
             txtQRCode.KeyPress += (s, e) => {
-                if (e.KeyChar == 13) // Enter
+                if (e.KeyChar == (char)Keys.Enter)
                 {
                     string qrData = txtQRCode.Text.Trim();
                     if (!string.IsNullOrEmpty(qrData))
