@@ -77,7 +77,7 @@ namespace Aura3Utility
             {
                 // The icon is optional. A missing or unreadable file leaves the default icon.
                 string iconPath = Application.StartupPath + "\\Aura3Utility_Icon.ico";
-                if (System.IO.File.Exists(iconPath))
+                if (File.Exists(iconPath))
                 {
                     this.Icon = new Icon(iconPath);
                 }
@@ -1843,7 +1843,7 @@ namespace Aura3Utility
                     {
                         MessageBox.Show(reportName + " успешно напечатан!", "Успех", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
-                    txtInfo.Text = System.DateTime.Now.ToString("HH:mm:ss") + " - " + reportName + " напечатан\n" + txtInfo.Text;
+                    txtInfo.Text = DateTime.Now.ToString("HH:mm:ss") + " - " + reportName + " напечатан\n" + txtInfo.Text;
                 }
                 else
                 {
